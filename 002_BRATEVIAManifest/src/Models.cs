@@ -1,0 +1,36 @@
+namespace BRATEVIA.Manifest;
+
+/// <summary>
+/// What is currently installed, so the next update can build a plan.
+/// </summary>
+public sealed record LocalState(int PatchVersion, int ExeVersion, int LauncherVersion, long AcceptedSequence);
+
+/// <summary>
+/// What the next Update click would do, given the manifest and what's installed.
+/// </summary>
+public sealed class UpdatePlan
+{
+    /// <summary>
+    /// Plan sets this only together with a non-null Launcher.
+    /// </summary>
+    public bool LauncherUpdate { get; init; }
+    public Artifact? Launcher { get; init; }
+
+    /// <summary>Patches newer than what's installed, oldest first - applied in this order.</summary>
+    public List<PatchEntry> Patches { get; init; } = [];
+
+    /// <summary>The manifest's exe is newer than the installed <see cref="LocalState.ExeVersion"/>.</summary>
+    public bool ExeUpdate { get; init; }
+    /// <summary>
+    /// Null unless ExeUpdate is set.
+    /// </summary>
+    public Artifact? Exe { get; init; }
+
+    /// <summary>
+    /// Looks only at the flags and the patch list, not at the artifacts.
+    /// </summary>
+    public bool Nothing => !LauncherUpdate && Patches.Count == 0 && !ExeUpdate;
+}
+
+/// <summary>One problem the verify step found.</summary>
+public enum IssueKind { Missing, SizeMismatch, HashMismatch, Pack01 }
