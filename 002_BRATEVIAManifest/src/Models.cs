@@ -34,3 +34,20 @@ public sealed class UpdatePlan
 
 /// <summary>One problem the verify step found.</summary>
 public enum IssueKind { Missing, SizeMismatch, HashMismatch, Pack01 }
+
+/// <summary>One problem the verify step found: what kind, which file, and a line for the player.</summary>
+public sealed record VerifyIssue(IssueKind Kind, string Path, string Detail)
+{
+    public override string ToString() => $"{Path}: {Detail}";
+}
+
+/// <summary>What <see cref="InstallVerifier.Verify"/> found.</summary>
+public sealed class VerifyReport
+{
+    public List<VerifyIssue> Issues { get; } = [];
+
+    /// <summary>Every listed file matches; Pack01 problems don't count here.</summary>
+    public bool FilesOk  => Issues.All(i => i.Kind == IssueKind.Pack01);
+    public bool Pack01Ok => Issues.All(i => i.Kind != IssueKind.Pack01);
+    public bool Ok       => Issues.Count == 0;
+}
