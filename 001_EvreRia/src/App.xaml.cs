@@ -60,7 +60,7 @@ namespace EvreRia
                     var report = BRATEVIA.Manifest.InstallVerifier.Verify(gameRoot, manifest, deepDbCheck: true);
                     result = $"Manifest {manifest.Sequence} ({manifest.GeneratedAt}) from {new Uri(fetched.BaseUrl).Host}\n" +
                              $"Published: patch v{manifest.Client.Version}, exe v{manifest.Client.ExeVersion}, launcher v{manifest.Launcher?.Version ?? 0}\n" +
-                             $"Local:     patch v{versions.PatchVersion}, exe v{versions.ExeVersion}, launcher v{UpdateChecker.LocalLauncherVersion}\n\n" +
+                             $"Local:     patch v{versions.PatchVersion}, exe v{versions.ExeVersion}, launcher v{EvreRia.MainWindow.LauncherVersion}\n\n" +
                              (report.Ok ? "All files match the official ones."
                                         : "Problems:\n" + string.Join("\n", report.Issues.Select(i => " - " + i)));
                 }

@@ -105,7 +105,7 @@ namespace EvreRia
 
             var plan = await RefreshUnityPhaseAsync();
             if (plan == UnityAccessCheck.StartPlan.CantReach) { ShowCantReach(); return; }
-            if (plan == UnityAccessCheck.StartPlan.BetaField)
+            if (plan == UnityAccessCheck.StartPlan.Beta)
             {
                 _unityKeyConfirmed = true; // site-confirmed: beta field
                 UnityKeyPanel.Visibility = Visibility.Collapsed;
@@ -197,7 +197,7 @@ namespace EvreRia
                 return;
             }
             UnityPanel.Visibility = Visibility.Visible;
-            await UnityRefreshAsync(check == UnityAlphaClient.KeyCheck.Accepted ? name : null);
+            await UnityRefreshAsync(check == UnityAlphaClient.KeyCheck.Ok ? name : null);
         }
 
         /// <summary>Toggle the Unity panel.</summary>

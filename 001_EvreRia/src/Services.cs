@@ -587,5 +587,5 @@ internal sealed class PatchExtraction
     public List<string> Unchanged { get; } = []; // already had the same content
     public List<string> ImportFiles { get; } = [];
     public bool HadImportExample { get; set; }
-    public string? ArchiveTool { get; set; } // set when a tool blocked a write
+    public string? ArchiveTool { get; set; } // full path of the extracted archive tool
 }

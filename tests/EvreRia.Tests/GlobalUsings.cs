@@ -1,0 +1,2 @@
+global using BRATEVIA.Manifest;
+global using BRATEVIA.Manifest.Tests;
