@@ -18,8 +18,7 @@ public sealed class PatchInstallerTests : IDisposable
     }
 
     /// <summary>A stand-in archive tool: records where it ran and with what, then exits with the code given.</summary>
-    private static byte[] Tool(int exitCode) =>
-        System.Text.Encoding.ASCII.GetBytes($"#!/bin/sh\necho \"$PWD|$*\" >> \"$PWD/tool_runs.txt\"\nexit {exitCode}\n");
+    private static string Tool(int exitCode) => $"echo \"$PWD|$*\" >> \"$PWD/tool_runs.txt\"\nexit {exitCode}";
 
     [Fact]
     public async Task APatchIsExtractedImportedAndCleanedUp()
@@ -29,7 +28,7 @@ public sealed class PatchInstallerTests : IDisposable
         _tmp.Write("game/Data/Bin/same.bin", [1, 2, 3]);
         var zip = Zip(("Data/Bin/same.bin", [1, 2, 3]), ("Data/Bin/new.bin", [4]),
                       ("Data/Pack03.hf", new byte[64]), ("Data/Pack03.pf", new byte[1 << 20]),
-                      ("Data/Import/Pack01/item.bin", [5]), ("Data/ELVOFEN_Archive_Tool.exe", Tool(0)), ("Data/import_example.cmd", [6]));
+                      ("Data/Import/Pack01/item.bin", [5]), ("Data/ELVOFEN_Archive_Tool.exe", System.Text.Encoding.ASCII.GetBytes("#!/bin/sh\n" + Tool(0) + "\n")), ("Data/import_example.cmd", [6]));
         var log = new List<string>();
 
         var extraction = PatchInstaller.Extract(zip, game, skipPack03: true, log.Add);
@@ -67,8 +66,7 @@ public sealed class PatchInstallerTests : IDisposable
     [Fact]
     public async Task AToolThatKeepsFailingThrowsAfterThreeTries()
     {
-        var tool = _tmp.Write("game/Data/ELVOFEN_Archive_Tool.exe", Tool(3));
-        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(tool, (UnixFileMode)0b111_101_101);
+        var tool = Portal.Script(_tmp["game/Data/ELVOFEN_Archive_Tool.exe"], Tool(3));
         var extraction = new PatchExtraction { ArchiveTool = tool };
 
         var e = await Assert.ThrowsAsync<IOException>(() => PatchInstaller.ImportIntoPack01Async(_tmp["game"], extraction, _ => { }, _ => { }));
