@@ -64,10 +64,10 @@ namespace EvreRia
 
                 // DDMMYY_HHMMSS_crashlog.txt pairs with CriticalLog_DDMM_HHMMSS_*.txt, same play session.
                 var stamp = m.Groups[1].Value; // e.g. 050726
-                // Example: 050726_143000_crashlog.txt gives the prefix CriticalLog_0705_143000_.
+                // Example: 050726_143000_crashlog.txt gives the prefix CriticalLog_0507_143000_.
                 // These critical logs get no age check of their own; they only come along with a
                 // qualifying crash log.
-                var prefix = "CriticalLog_" + stamp.Substring(2, 2) + stamp.Substring(0, 2) + "_" + m.Groups[2].Value + "_";
+                var prefix = "CriticalLog_" + stamp.Substring(0, 4) + "_" + m.Groups[2].Value + "_";
                 if (Directory.Exists(logDir))
                     candidates.AddRange(new DirectoryInfo(logDir).GetFiles(prefix + "*.txt")
                                         .Where(f => !sent.Contains(Key(f))));

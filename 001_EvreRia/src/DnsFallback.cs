@@ -67,7 +67,7 @@ namespace EvreRia
             new ConcurrentDictionary<string, Lazy<Task<(IPAddress[] Addresses, string Provider)>>>(StringComparer.OrdinalIgnoreCase);
         /// <summary>
         /// Once a host is set here, it skips the system resolver for the rest of the instance's
-        /// lifetime. Entries are never cleared.
+        /// lifetime, unless the fallback is off. Entries are never cleared.
         /// </summary>
         private readonly ConcurrentDictionary<string, bool> _systemFailed =
             new ConcurrentDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
@@ -113,7 +113,7 @@ namespace EvreRia
             string host = ep.Host;
             bool literal = IPAddress.TryParse(host, out var ip);
 
-            if (!_forceDoh && !_systemFailed.ContainsKey(host))
+            if (!_forceDoh && (_forceNone || !_systemFailed.ContainsKey(host)))
             {
                 // IP literals connect directly, with no lookup at all.
                 if (literal)

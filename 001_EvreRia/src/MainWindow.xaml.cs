@@ -501,9 +501,9 @@ namespace EvreRia
         }
 
         private readonly string remoteVersionUrl = "http://game-portal.example/updates/version.txt";
-        private readonly string updatesBaseUrl = "http://game-portal.example/updates/";
+        private readonly string updatesBaseUrl = "https://game-portal.example/updates/";
         private readonly string remoteClientVersionUrl = "http://game-portal.example/updates/cliente/client_version.txt";
-        private readonly string remoteClientExeUrl = "http://game-portal.example/updates/cliente/BRATEVIA.exe";
+        private readonly string remoteClientExeUrl = "https://game-portal.example/updates/cliente/BRATEVIA.exe";
         private readonly string remoteClientPdbUrl = "http://game-portal.example/updates/cliente/BRATEVIA.pdb";
         private readonly string remoteArenaRankingUrl = "http://game-portal.example/data/arena_ranking.json";
         private readonly string remoteLauncherVersionUrl = "https://game-portal.example/updates/launcher/launcher_version.txt";
@@ -664,6 +664,7 @@ namespace EvreRia
             catch (Exception ex)
             {
                 StatusText.Text = "Update check failed: " + ex.Message;
+                _isUpdating = false;
             }
         }
 
@@ -733,6 +734,7 @@ namespace EvreRia
                 _updateLock?.Dispose();
                 _updateLock = null;
                 _manifestUpdateRunning = false;
+                _isUpdating = false;
             }
         }
 
@@ -1220,7 +1222,7 @@ namespace EvreRia
                         try
                         {
                             StatusText.Text = $"Updating Pack01.hf... (Attempt {attempt}/3)";
-                            var process = Process.Start(psi);
+                            using var process = Process.Start(psi);
                             if (process == null) throw new Exception("Failed to start process.");
                             await process.StandardOutput.ReadToEndAsync();
                             string error = await process.StandardError.ReadToEndAsync();
@@ -1286,7 +1288,7 @@ namespace EvreRia
                 {
                     try
                     {
-                        probe.OpenRead(zipUrl);
+                        probe.OpenRead(zipUrl).Dispose();
                     }
                     catch
                     {
@@ -1379,6 +1381,8 @@ namespace EvreRia
                     catch { }
                 }
 
+                // A patch that could not be extracted is not recorded as applied.
+                if (!extracted) throw new Exception($"patch {newVersion} could not be extracted.");
                 await UpdatePack01IfNeeded();
                 await Task.Delay(1000);
                 File.WriteAllText(localVersionPath, newVersion.ToString());
@@ -1401,6 +1405,8 @@ namespace EvreRia
             catch (Exception ex)
             {
                 StatusText.Text = $"Patch {newVersion} failed: {ex.Message}";
+                // The update loop stops here: later patches build on this one.
+                throw;
             }
         }
 
@@ -1431,7 +1437,7 @@ namespace EvreRia
                 ProgressBarLauncher.Value = 10;
 
                 bool installed = false;
-                foreach (var keyPath in new[] { "SOFTWARE\\Microsoft\\VisualStudio\\14.0\\VC\\Runtimes\\x86", "SOFTWARE\\Wow6432Node\\Microsoft\\VisualStudio\\14.0\\VC\\Runtimes\\x86" })
+                foreach (var keyPath in new[] { "SOFTWARE\\Microsoft\\VisualStudio\\12.0\\VC\\Runtimes\\x86", "SOFTWARE\\Wow6432Node\\Microsoft\\VisualStudio\\12.0\\VC\\Runtimes\\x86" })
                 {
                     using var key = Registry.LocalMachine.OpenSubKey(keyPath);
                     if (key != null)
@@ -1455,7 +1461,7 @@ namespace EvreRia
 
                 StatusText.Text = "Downloading Visual C++ 2013 Redistributable...";
                 ProgressBarLauncher.Value = 20;
-                string url = "http://game-portal.example/updates/cliente/vcredist_x86.exe";
+                string url = "https://game-portal.example/updates/cliente/vcredist_x86.exe";
                 string installerPath = Path.Combine(Path.GetTempPath(), "vcredist_x86_installer.exe");
                 if (File.Exists(installerPath))
                 {
@@ -1482,6 +1488,9 @@ namespace EvreRia
                     CreateNoWindow = true
                 })!;
                 await setup.WaitForExitAsync();
+                // 3010: installed, a restart is pending (/norestart).
+                if (setup.ExitCode != 0 && setup.ExitCode != 3010)
+                    throw new Exception($"the installer exited with code {setup.ExitCode}.");
 
                 StatusText.Text = "Finalizing installation...";
                 ProgressBarLauncher.Value = 95;

@@ -63,7 +63,8 @@ public static class ManifestSigning
             ec.ImportFromPem(publicKeyPem.AsSpan());
             return ec.VerifyData(manifestBytes, sig, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
         }
-        catch (CryptographicException) { return false; }
+        // ImportFromPem throws ArgumentException for text that holds no PEM key.
+        catch (Exception e) when (e is CryptographicException or ArgumentException) { return false; }
     }
 
     /// <summary>

@@ -126,7 +126,9 @@ public sealed class PackFingerprint
             // end of the .pf. This check keeps the hash from reading outside it.
             if (e.Offset < 0 || e.End > pfLength)
                 { problems.Add($"sampled blob {s.Hash} lies outside the .pf"); continue; }
-            if (!Hashing.HexEquals(Hashing.Sha256Range(pfPath, e.Offset, e.Size), s.Sha256))
+            // The publisher may have sampled any row of a duplicated pair, so each one is tried.
+            if (!entries.Any(d => d.Hash == s.Hash && d.Size == s.Size && d.Offset >= 0 && d.End <= pfLength
+                                  && Hashing.HexEquals(Hashing.Sha256Range(pfPath, d.Offset, d.Size), s.Sha256)))
                 problems.Add($"sampled blob {s.Hash} ({s.Size} bytes) differs from the official one");
         }
         return problems;

@@ -18,8 +18,8 @@ public sealed class CrashAndRankingTests : IDisposable
         var before = Reports().Length;
         _tmp.Write("game/050726_143000_crashlog.txt", "CRASH TYPE: access violation"u8.ToArray());
         _tmp.Write("game/060726_101010_crashlog.txt", "a clean exit"u8.ToArray());
-        _tmp.Write("game/log/CriticalLog_0705_143000_1.txt", "same session"u8.ToArray());
-        _tmp.Write("game/log/CriticalLog_0805_143000_1.txt", "another session"u8.ToArray());
+        _tmp.Write("game/log/CriticalLog_0507_143000_1.txt", "same session"u8.ToArray());
+        _tmp.Write("game/log/CriticalLog_0705_143000_1.txt", "another session"u8.ToArray());
         var sent = _tmp["version/crash_reports_sent.txt"];
         Directory.CreateDirectory(_tmp["version"]);
 
@@ -29,7 +29,7 @@ public sealed class CrashAndRankingTests : IDisposable
         var report = JsonDocument.Parse(File.ReadAllText(Assert.Single(Reports()[before..]))).RootElement;
         Assert.Equal("v7", report.GetProperty("client_version").GetString());
         var names = report.GetProperty("files").EnumerateArray().Select(f => f.GetProperty("name").GetString()!).Order().ToArray();
-        Assert.Equal(["050726_143000_crashlog.txt", "CriticalLog_0705_143000_1.txt"], names);
+        Assert.Equal(["050726_143000_crashlog.txt", "CriticalLog_0507_143000_1.txt"], names);
         Assert.Equal(2, File.ReadAllLines(sent).Length);
 
         CrashReporter.Start(_tmp["game"], _tmp["version"], Portal.Site, "v7");

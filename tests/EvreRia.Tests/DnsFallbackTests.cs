@@ -26,6 +26,24 @@ public sealed class DnsFallbackTests
     }
 
     [Fact]
+    public async Task WithTheFallbackOffAFailedLookupIsTriedAgainOnTheNextConnect()
+    {
+        int lookups = 0;
+        Environment.SetEnvironmentVariable(DnsFallback.ForceVariable, "none");
+        try
+        {
+            var dns = new DnsFallback(
+                system: (_, _) => ++lookups == 1 ? throw new SocketException((int)SocketError.TryAgain) : Task.FromResult(new[] { IPAddress.Loopback }),
+                connect: (_, _, _) => Task.FromResult<Stream>(new MemoryStream()));
+
+            await Assert.ThrowsAsync<SocketException>(() => dns.ConnectAsync(new DnsEndPoint("updates.example", 443), default).AsTask());
+            await dns.ConnectAsync(new DnsEndPoint("updates.example", 443), default);
+            Assert.Equal(2, lookups);
+        }
+        finally { Environment.SetEnvironmentVariable(DnsFallback.ForceVariable, null); }
+    }
+
+    [Fact]
     public void ParseDohJsonKeepsOnlyDistinctIPv4AnswersOfASuccessfulQuery()
     {
         var a = DnsFallback.ParseDohJson("""
