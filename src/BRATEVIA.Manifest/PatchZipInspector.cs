@@ -94,7 +94,7 @@ public static class PatchZipInspector
     {
         // The trailing separator stops a sibling folder such as "GameOld" from passing the prefix
         // check against "Game".
-        var base1 = Path.GetFullPath(targetRoot).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        var rootPrefix = Path.GetFullPath(targetRoot).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         var written = new List<string>();
         using var archive = ZipFile.OpenRead(zipPath);
         foreach (var entry in archive.Entries)
@@ -104,9 +104,9 @@ public static class PatchZipInspector
             var lower = rel.ToLowerInvariant();
             // Compared lower-cased, so pack03 entries in any casing are skipped.
             if (skipPack03 && (lower == Pack03Hf || lower == Pack03Pf)) continue;
-            var destination = Path.GetFullPath(Path.Combine(base1, rel.Replace('/', Path.DirectorySeparatorChar)));
+            var destination = Path.GetFullPath(Path.Combine(rootPrefix, rel.Replace('/', Path.DirectorySeparatorChar)));
             // Compared ignoring case, as Windows paths are.
-            if (!destination.StartsWith(base1, StringComparison.OrdinalIgnoreCase))
+            if (!destination.StartsWith(rootPrefix, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException($"zip entry escapes the target folder: {entry.FullName}");
             // write to a sibling temp and swap: a corrupt entry can't strand a half-written file under the live name
             Directory.CreateDirectory(Path.GetDirectoryName(destination)!);

@@ -131,7 +131,7 @@ namespace EvreRia
                     // therefore tries the system resolver again.
                     if (addrs.Length > 0)
                     {
-                        Write($"リトライ環境（{host}）", $"dns: {host} -> {Join(addrs)} (the machine's own resolver answered)");
+                        Write($"system@{host}", $"dns: {host} -> {Join(addrs)} (the machine's own resolver answered)");
                         // A SocketException from this connect is also caught below. It marks the
                         // host and retries through DoH.
                         return await _connect(addrs, ep.Port, ct);
@@ -142,14 +142,14 @@ namespace EvreRia
                     // Only the own timeout counts as a failure; the caller's cancellation is passed on.
                     string msg = ex is OperationCanceledException ? $"no answer in {_systemConnectTimeout.TotalSeconds:0}s" : Short(ex);
                     _systemFailed[host] = true;
-                    Write($"リトライ環境（{host}）", $"dns: {host} -> system resolver failed ({msg}), another resolver takes over for it");
+                    Write($"system@{host}", $"dns: {host} -> system resolver failed ({msg}), another resolver takes over for it");
                 }
                 catch (ArgumentException ex)
                 {
                     // Raised for host names the system resolver rejects as malformed. These are
                     // treated like a failed lookup.
                     _systemFailed[host] = true;
-                    Write($"リトライ環境（{host}）", $"dns: {host} -> system resolver failed ({ex.Message}), another resolver takes over for it");
+                    Write($"system@{host}", $"dns: {host} -> system resolver failed ({ex.Message}), another resolver takes over for it");
                 }
             }
 
@@ -161,12 +161,12 @@ namespace EvreRia
             if (literal)
                 return await _connect(new[] { ip }, ep.Port, ct);
 
-            var (addrs2, provider) = await ResolveDohAsync(host, ct);
+            var (dohAddrs, provider) = await ResolveDohAsync(host, ct);
             // This key differs from the system-resolver key, so each host's DoH line is also
             // logged once. The system success and failure lines share one key, so only the first
             // of them appears per host.
-            Write($"dns@{host}", $"dns: {host} -> {Join(addrs2)} via {provider}");
-            return await _connect(addrs2, ep.Port, ct);
+            Write($"dns@{host}", $"dns: {host} -> {Join(dohAddrs)} via {provider}");
+            return await _connect(dohAddrs, ep.Port, ct);
         }
 
         public async Task<(IPAddress[] Addresses, string Provider)> ResolveDohAsync(string host, CancellationToken ct)

@@ -123,7 +123,7 @@ namespace EvreRia
             UnityKeyPanel.Visibility = Visibility.Collapsed;
             UnityInstallPanel.Visibility = Visibility.Visible;
             using var checkCts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-            var (check, stillName) = await UnityAlphaClient.CheckKeyAsync(siteBaseUrl, _unityKey!, checkCts.Token);
+            var (check, name) = await UnityAlphaClient.CheckKeyAsync(siteBaseUrl, _unityKey!, checkCts.Token);
             switch (check)
             {
                 case UnityAlphaClient.KeyCheck.Refused:
@@ -146,7 +146,7 @@ namespace EvreRia
                 }
                 default:
                     _unityKeyConfirmed = true;
-                    await UnityRefreshAsync(stillName);
+                    await UnityRefreshAsync(name);
                     await UnityAutoInstallAsync();
                     return;
             }
@@ -416,8 +416,8 @@ namespace EvreRia
                         if (total > 0)
                         {
                             UnityProgress.Value = Math.Min(100, done * 100.0 / total);
-                            var mb = Math.Max(1.0, clock.Elapsed.TotalSeconds);
-                            UnityStatusText.Text = $"Installing {Gb(done)} of {Gb(total)}  ({done / mb / (1024.0 * 1024):0.0} MB/s written)  {ShortName(file)}";
+                            var secs = Math.Max(1.0, clock.Elapsed.TotalSeconds);
+                            UnityStatusText.Text = $"Installing {Gb(done)} of {Gb(total)}  ({done / secs / (1024.0 * 1024):0.0} MB/s written)  {ShortName(file)}";
                         }
                         else UnityStatusText.Text = ShortName(file);
                         ProgressBarLauncher.Value = UnityProgress.Value;  // la línea principal sigue la descarga
@@ -1748,7 +1748,7 @@ namespace EvreRia
                     _seasonTimer?.Stop();
                     return;
                 }
-                _currentSeasonEnd = dates.Value.Item2;
+                _currentSeasonEnd = dates.Value.End;
                 StartSeasonTimer();
             }
             catch

@@ -66,7 +66,7 @@ internal static class ManifestClient
             try
             {
                 status?.Invoke("Fetching update manifest from "
-                               + new Uri(b).Host + $"...");
+                               + new Uri(b).Host + "...");
                 // One 20 s budget covers both the manifest and the signature request.
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
                 // The manifest is read as raw bytes so the signature is checked over exactly what
@@ -314,7 +314,7 @@ internal static class VerifiedDownload
 
         // `all` cancels every worker - on a range refusal or an unrecoverable piece.
         var all = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        async Task Worker(int because)
+        async Task Worker(int index)
         {
             // Each worker has its own handle and a 1-byte buffer, which turns FileStream buffering
             // off, so writes go straight to the seeked position.
@@ -437,7 +437,7 @@ internal static class VerifiedDownload
         }
         finally
         {
-            all?.Dispose();
+            all.Dispose();
         }
     }
 

@@ -31,7 +31,7 @@ internal static class UnityAccessCheck
         CantReach
     }
 
-    public const string Path_ = "/api/unity-access";
+    public const string Route = "/api/unity-access";
     public const string CacheFileName = "unity_phase.txt";
     public const string SiteHost = "launcher-site.example";
 
@@ -72,7 +72,7 @@ internal static class UnityAccessCheck
     {
         try
         {
-            using HttpResponseMessage resp = await http.GetAsync(siteBaseUrl.TrimEnd('/') + Path_, ct);
+            using HttpResponseMessage resp = await http.GetAsync(siteBaseUrl.TrimEnd('/') + Route, ct);
             // A site without this route gets the restricted answer (alpha), not the retry screen.
             if (resp.StatusCode == HttpStatusCode.NotFound) return UnityPhase.Alpha;
             // Any other failing status is no answer, which lets Decide and Plan fall back on the
